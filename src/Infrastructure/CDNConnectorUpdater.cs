@@ -99,7 +99,7 @@ public class CDNConnectorUpdater
     /// <summary>
     /// cdnSettings
     /// </summary>
-    private Settings.CDNSettings _cdnSettings;
+    private CDNSettings _cdnSettings;
     /// <summary>
     /// logger
     /// </summary>
@@ -131,7 +131,7 @@ public class CDNConnectorUpdater
     /// <param name="context">Context</param>
     /// <param name="encoding">Encoding</param>
     /// <param name="cdnSettings">CDN Settings</param>
-    public CDNConnectorUpdater(HttpContext context, Encoding encoding, Settings.CDNSettings cdnSettings)
+    public CDNConnectorUpdater(HttpContext context, Encoding encoding, CDNSettings cdnSettings)
     {
         _httpContext = context;
         _encoding = encoding;

@@ -1,7 +1,6 @@
 using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Web.Areas.Admin.Models.Common;
-using Nop.Web.Framework.Mvc.Rss;
 using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.Misc.CDNConnector

@@ -3,7 +3,7 @@ using Nop.Web.Framework.Mvc.ModelBinding;
 using Nop.Web.Framework.Models;
 
 namespace MelveVo.Plugin.Misc.CDNConnector.Models {
-    public class CDNSettingsModel : BaseNopModel, ISettingsModel {
+    public record CDNSettingsModel : BaseNopModel, ISettingsModel {
 
         public int ActiveStoreScopeConfiguration { get; set; }
 

@@ -15,7 +15,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector
     /// <summary>
     /// CDNConnector plugin
     /// </summary>
-    public class CDNConnectorPlugin : BasePlugin, IMiscPlugin
+    public class CDNConnectorPlugin : BasePlugin, IMiscPlugin, IAdminMenuPlugin
     {
         #region Fields
         private readonly IPermissionService _permissionService;
@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector
                     ActionName = string.Empty,
                     Visible = true,
                     RouteValues = new RouteValueDictionary { { "area", null } },
-                    SystemName = "CDN插件",
+                    SystemName = "CDNServicesMenu",
                     IconClass = "fas fa-cloud"
                 };
 
