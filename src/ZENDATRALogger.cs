@@ -30,6 +30,7 @@ public class ZENDATRALogger
         try
         {
             if (!_showDebugInfo) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(_logFilePath));
             message = string.Format("{0} | {1} | {2}", DateTime.Now.ToString("dd-MM-yyyy hh:mm:ss.fff"), Environment.NewLine, message);
             try
             {

@@ -2,8 +2,11 @@ using MelveVo.Plugin.Misc.CDNConnector;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
+using Nop.Services.Media;
+using Nop.Services.Messages;
 using Nop.Web.Framework.Menu;
 using Xunit;
 
@@ -21,6 +24,17 @@ public class HostTests
                 builder.UseSetting(key, value);
             builder.ConfigureTestServices(testServices ?? (_ => { }));
         });
+
+    private class Notifications : INotificationService
+    {
+        public List<string> Errors { get; } = new();
+        public List<string> Successes { get; } = new();
+        public void SuccessNotification(string message, bool persistForTheNextRequest = true) => Successes.Add(message);
+        public void ErrorNotification(string message, bool persistForTheNextRequest = true) => Errors.Add(message);
+    }
+
+    private static Task<HttpResponseMessage> SaveAsync(HttpClient client, params (string name, string value)[] form) =>
+        client.PostAsync("/Admin/CDNSetting", new FormUrlEncodedContent(form.ToDictionary(field => field.name, field => field.value)));
 
     private static async Task<HttpClient> InstalledAsync(WebApplicationFactory<Program> host)
     {
@@ -61,5 +75,97 @@ public class HostTests
         await plugin.ManageSiteMapAsync(rootNode);
         await plugin.ManageSiteMapAsync(rootNode);
         Assert.Equal("CDN插件", Assert.Single(rootNode.ChildNodes).Title);
+    }
+
+    [Fact]
+    public async Task ConfigurationLinkOpensTheFormWithLabelsAndRegistrationState()
+    {
+        var notifications = new Notifications();
+        using var host = Host(services => services.AddSingleton<INotificationService>(notifications));
+        var client = await InstalledAsync(host);
+
+        var admin = await client.GetStringAsync("/Admin");
+        var link = admin.Split("<p><a href=\"")[1].Split('"')[0];
+        Assert.Equal("http://localhost/Admin/CDNSetting", link);
+        var page = await client.GetStringAsync(link);
+        Assert.Contains("<label for=\"CDNPictureUrl\">圖片CDN網址</label>", page);
+        Assert.Contains("name=\"showDebugInfo\"", page);
+        Assert.Contains("IsRegisted: False", page);
+        Assert.Contains("商店網址: http://localhost/", page);
+        Assert.Equal(["CDN插件尚未註冊"], notifications.Errors);
+    }
+
+    [Fact]
+    public async Task SaveTrimsUrlsAndHonoursTheStoreOverrides()
+    {
+        var notifications = new Notifications();
+        using var host = Host(services => services.AddSingleton<INotificationService>(notifications), ("StoreScope", "1"));
+        var settings = host.Services.GetRequiredService<ISettingService>();
+        var client = await InstalledAsync(host);
+
+        (await SaveAsync(client, ("Enable", "true"), ("Enable_OverrideForStore", "true"), ("CDNPictureUrl", " https://cdn.example "),
+            ("CDNPictureUrl_OverrideForStore", "true"), ("CDNCSSUrl", "https://css.example"), ("SerialNumber", "ABC"))).EnsureSuccessStatusCode();
+
+        var store = await settings.LoadSettingAsync<CDNSettings>(1);
+        Assert.True(store.Enable);
+        Assert.Equal("https://cdn.example/", store.CDNPictureUrl);
+        Assert.False(await settings.SettingExistsAsync(store, setting => setting.CDNCSSUrl, 1));
+        Assert.Equal("ABC", (await settings.LoadSettingAsync<CDNSettings>()).SerialNumber);
+        Assert.Equal(["The plugin has been saved."], notifications.Successes);
+    }
+
+    [Fact]
+    public async Task InvalidPostSavesNothingAndShowsTheFormAgain()
+    {
+        var notifications = new Notifications();
+        using var host = Host(services => services.AddSingleton<INotificationService>(notifications));
+        var client = await InstalledAsync(host);
+
+        var response = await SaveAsync(client, ("Enable", "maybe"), ("SerialNumber", "ABC"));
+
+        Assert.Contains("The value &#x27;maybe&#x27; is not valid for 停用/啓用.", await response.Content.ReadAsStringAsync());
+        Assert.Empty(notifications.Successes);
+        Assert.Equal("", (await host.Services.GetRequiredService<ISettingService>().LoadSettingAsync<CDNSettings>()).SerialNumber);
+    }
+
+    [Fact]
+    public async Task ConfigurePageNamesAPictureServiceThatIsNotThePlugins()
+    {
+        var notifications = new Notifications();
+        using var host = Host(services => services.AddSingleton<INotificationService>(notifications).AddScoped<IPictureService, PictureService>());
+        var client = await InstalledAsync(host);
+
+        await client.GetStringAsync("/Admin/CDNSetting");
+
+        Assert.Contains("圖片服務 Nop.Services.Media.PictureService 不是CDN插件的服務，圖片網址不會指向CDN", notifications.Errors);
+    }
+
+    [Fact]
+    public async Task DebugLogIsWrittenDownloadedAndCleared()
+    {
+        using var host = Host();
+        var client = await InstalledAsync(host);
+        var logFolder = host.Services.CreateScope().ServiceProvider.GetRequiredService<INopFileProvider>().MapPath("~/PluginLogs");
+        if (Directory.Exists(logFolder))
+            Directory.Delete(logFolder, true);
+        await SaveAsync(client, ("Enable", "true"), ("showDebugInfo", "true"));
+
+        await client.PostAsync("/", null);
+        var log = await client.GetAsync("/Admin/CDNConnectorSettings/GetLogFile");
+        Assert.Equal("text/plain", log.Content.Headers.ContentType.MediaType);
+        Assert.Contains("<<CDN Connector URL:http://localhost//|", await log.Content.ReadAsStringAsync());
+
+        await client.GetAsync("/Admin/CDNConnectorSettings/ClearLogFile");
+        var noLog = await client.GetAsync("/Admin/CDNConnectorSettings/GetLogFile");
+        Assert.Equal("/Admin/CDNSetting", noLog.RequestMessage.RequestUri.AbsolutePath);
+    }
+
+    [Fact]
+    public async Task SystemWarningsSayThePluginIsNotRegistered()
+    {
+        using var host = Host();
+        var client = await InstalledAsync(host);
+
+        Assert.Contains("<p class=\"Warning\">MelveVo.Plugin.Misc.CDNConnector - 尚未註冊</p>", await client.GetStringAsync("/Admin"));
     }
 }

@@ -4,9 +4,12 @@
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Unicode;
 using AutoMapper;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.WebEncoders;
 using Nop.Core;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Media;
@@ -53,6 +56,7 @@ AutoMapperConfiguration.Init(new MapperConfiguration(config =>
 var startups = PluginInstances<INopStartup>().OrderBy(startup => startup.Order).ToList();
 foreach (var startup in startups)
     startup.ConfigureServices(services, builder.Configuration);
+services.Configure<WebEncoderOptions>(options => options.TextEncoderSettings = new TextEncoderSettings(UnicodeRanges.All));
 services.AddControllersWithViews().AddApplicationPart(plugin).AddRazorRuntimeCompilation();
 
 var app = builder.Build();

@@ -94,7 +94,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
 
         private string Path2Virtual(string path)
         {
-            return @"~" + path + @"/";
+            return @"~/" + path;
         }
 
         protected string GetPluginFolder()
