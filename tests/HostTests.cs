@@ -36,6 +36,25 @@ public class HostTests
     private static Task<HttpResponseMessage> SaveAsync(HttpClient client, params (string name, string value)[] form) =>
         client.PostAsync("/Admin/CDNSetting", new FormUrlEncodedContent(form.ToDictionary(field => field.name, field => field.value)));
 
+    private static CDNSettings AllOn() => new()
+    {
+        Enable = true,
+        EnableCDNPicture = true,
+        CDNPictureUrl = "https://img.cdn.test/",
+        EnableCDNCSS = true,
+        CDNCSSUrl = "https://css.cdn.test/",
+        EnableCDNJS = true,
+        CDNJSUrl = "https://js.cdn.test/"
+    };
+
+    private static async Task<HttpClient> WithSettingsAsync(WebApplicationFactory<Program> host, CDNSettings cdnSettings)
+    {
+        await host.Services.GetRequiredService<ISettingService>().SaveSettingAsync(cdnSettings);
+        return host.CreateClient();
+    }
+
+    private static async Task<string> PostAsync(HttpClient client, string path) => await (await client.PostAsync(path, null)).Content.ReadAsStringAsync();
+
     private static async Task<HttpClient> InstalledAsync(WebApplicationFactory<Program> host)
     {
         var client = host.CreateClient();
@@ -167,5 +186,72 @@ public class HostTests
         var client = await InstalledAsync(host);
 
         Assert.Contains("<p class=\"Warning\">MelveVo.Plugin.Misc.CDNConnector - 尚未註冊</p>", await client.GetStringAsync("/Admin"));
+    }
+
+    [Fact]
+    public async Task PostedPageGetsItsStoreUrlsFromTheCdns()
+    {
+        using var host = Host();
+        var client = await WithSettingsAsync(host, AllOn());
+
+        var page = await PostAsync(client, "/");
+
+        Assert.Contains("<link href=\"https://css.cdn.test/css/site.css\" rel=\"stylesheet\" /><script src=\"https://img.cdn.test/js/app.js\">", page);
+        Assert.Contains("<img src=\"https://img.cdn.test/images/banner.jpg\"", page);
+        Assert.Contains("<img src=\"https://img.cdn.test/images/logo.png\"", page);
+        Assert.Contains("<a href=\"/cart\">", page);
+        Assert.Contains("<img src=\"https://other.example/x.png\"", page);
+    }
+
+    [Fact]
+    public async Task GetsDisabledPluginAndSwitchedOffKindsLeaveTheirTagsAlone()
+    {
+        using var host = Host();
+        var settings = host.Services.GetRequiredService<ISettingService>();
+        var client = await WithSettingsAsync(host, AllOn());
+        const string untouched = "<link href=\"/css/site.css\" rel=\"stylesheet\" /><script src=\"/js/app.js\">";
+
+        Assert.Contains(untouched, await client.GetStringAsync("/"));
+
+        var disabled = AllOn();
+        disabled.Enable = false;
+        await settings.SaveSettingAsync(disabled);
+        Assert.Contains(untouched, await PostAsync(client, "/"));
+
+        await settings.SaveSettingAsync(new CDNSettings { Enable = true, EnableCDNJS = true, CDNJSUrl = "https://js.cdn.test/" });
+        var jsOnly = await PostAsync(client, "/");
+        Assert.Contains("<link href=\"/css/site.css\" rel=\"stylesheet\" /><script src=\"https://js.cdn.test/js/app.js\">", jsOnly);
+        Assert.Contains("<img src=\"/images/banner.jpg\"", jsOnly);
+    }
+
+    [Fact]
+    public async Task PostedJsFileGetsItsThemesUrlsFromThePictureCdn()
+    {
+        using var host = Host();
+        var client = await WithSettingsAsync(host, AllOn());
+
+        Assert.Equal("var logo = \"https://img.cdn.test/Themes/DefaultClean/Content/images/logo.png\";", await PostAsync(client, "/js/app.js"));
+    }
+
+    [Fact]
+    public async Task PictureUrlsPointAtThePictureCdnWhileItIsOn()
+    {
+        using var host = Host();
+        var client = await WithSettingsAsync(host, AllOn());
+        Assert.Contains("<img src=\"https://img.cdn.test/images/thumbs/0000001_sample-product.jpeg\"", await client.GetStringAsync("/"));
+
+        var pictureOff = AllOn();
+        pictureOff.EnableCDNPicture = false;
+        await host.Services.GetRequiredService<ISettingService>().SaveSettingAsync(pictureOff);
+        Assert.Contains("<img src=\"http://localhost/images/thumbs/0000001_sample-product.jpeg\"", await client.GetStringAsync("/"));
+    }
+
+    [Fact]
+    public async Task AzureBlobPictureUrlsPointAtThePictureCdn()
+    {
+        using var host = Host(null, ("AzureBlobConfig:Enabled", "true"));
+        var client = await WithSettingsAsync(host, AllOn());
+
+        Assert.Contains("<img src=\"https://img.cdn.test/0000001_sample-product.jpeg\"", await client.GetStringAsync("/"));
     }
 }

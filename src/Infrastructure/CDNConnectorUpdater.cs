@@ -191,7 +191,7 @@ public class CDNConnectorUpdater
         {
             return "";
         }
-        oldURL = oldURL + "/" + t0;
+        oldURL = oldURL + "=" + t0;
 
 
         if (t == CDNInfo.JS)
@@ -336,33 +336,33 @@ public class CDNConnectorUpdater
             case CDNInfo.Src:
                 cdnUrl = _cdnSettings.CDNPictureUrl;
                 srcAttribute = "src";
-                oldURL = "";
+                oldURL = srcAttribute;
                 break;
             case CDNInfo.Background:
                 cdnUrl = _cdnSettings.CDNPictureUrl;
                 srcAttribute = "background";
-                oldURL = "";
+                oldURL = srcAttribute;
                 break;
             case CDNInfo.BackgroundImage:
                 cdnUrl = _cdnSettings.CDNPictureUrl;
                 srcAttribute = "background-image";
-                oldURL = "";
+                oldURL = srcAttribute;
                 break;
             case CDNInfo.JS:
                 cdnUrl = _cdnSettings.CDNJSUrl;
                 srcAttribute = "src";
-                oldURL = "";
+                oldURL = srcAttribute;
                 break;
             case CDNInfo.CSS:
                 cdnUrl = _cdnSettings.CDNCSSUrl;
                 srcAttribute = "href";
-                oldURL = "";
+                oldURL = srcAttribute;
                 break;
         }
 
         var startIndex = 0;
         var nextIndex = 0;
-        var hasNext = _curHtml.Contains("." + srcAttribute);
+        var hasNext = _curHtml.Contains(" " + srcAttribute);
         while (hasNext)
         {
             var sourceText = GetNextHTMLCDN(srcAttribute, ref startIndex, ref nextIndex);
@@ -380,7 +380,7 @@ public class CDNConnectorUpdater
             }
 
             startIndex = nextIndex;
-            hasNext = _curHtml.IndexOf("." + srcAttribute, nextIndex) > 0;
+            hasNext = _curHtml.IndexOf(" " + srcAttribute, nextIndex) > 0;
         }
     }
 
@@ -403,8 +403,8 @@ public class CDNConnectorUpdater
             prevEnd = start;
 
             //end with "
-            end = _curHtml.IndexOf(" " + cdnType + "=\"", start);
-            var movenext2 = moveNext;
+            end = _curHtml.IndexOf(">", start + moveNext);
+            var movenext2 = 1;
             if (end == -1)
             {
                 //end with '
@@ -443,7 +443,7 @@ public class CDNConnectorUpdater
     private string GetCDNURL(string source, string cdnType, out string sep)
     {
         sep = "";
-        int start = source.IndexOf("<");
+        int start = source.IndexOf(">");
         int op = start;
         int prev = -1;
         while (op != prev)
@@ -461,7 +461,7 @@ public class CDNConnectorUpdater
             }
 
             start0 = start0 + cdnType.Length + 2;
-            int end = source.IndexOf("<", start0);
+            int end = source.IndexOf(">", start0);
             if (end == -1)
             {
                 return "";

@@ -112,9 +112,9 @@ app.MapMethods("/", methods, async (IPictureService pictureService, IWebHelper w
 {
     var (pictureUrl, _) = await pictureService.GetPictureUrlAsync(new Picture { Id = 1, SeoFilename = "sample-product" });
     return Results.Content($"""
-        <html><head><link href="/css/site.css" rel="stylesheet" /><script src="/js/app.js"></script></head>
+        <html><head><link href="/css/site.css" rel="stylesheet" /><script src="/js/app.js"></script><script>new Image().src = "/images/pixel.gif";</script></head>
         <body><a href="/cart">Cart</a> <img src="{pictureUrl}" alt="product" /> <img src="/images/banner.jpg" alt="banner" />
-        <img src="{webHelper.GetStoreLocation()}images/logo.png" alt="logo" /> <img src="https://other.example/x.png" alt="other" /></body></html>
+        <img src="https://other.example/x.png" alt="other" /> <img src="{webHelper.GetStoreLocation()}images/logo.png" alt="logo" /></body></html>
         """, "text/html; charset=utf-8");
 });
 app.MapMethods("/css/{**file}", methods, () => Results.Content("body { background: #fff url(\"/Themes/DefaultClean/Content/images/bg.png\"); }", "text/css"));

@@ -129,8 +129,8 @@ public class CDNConnectorMiddleware {
                 if (settings.EnableCDNPicture && !String.IsNullOrWhiteSpace(settings.CDNPictureUrl)) {
                     var searchValue = context.Request.Scheme + "://" + context.Request.Host.ToString() + "/Themes";
                     if (body.Contains(searchValue)) {
-                        body = body.Replace(@$"""{searchValue}", @$"""{settings.CDNPictureUrl}");
-                        body = body.Replace(@$"'{searchValue}", @$"'{settings.CDNPictureUrl}");
+                        body = body.Replace(@$"""{searchValue}", @$"""{settings.CDNPictureUrl}Themes");
+                        body = body.Replace(@$"'{searchValue}", @$"'{settings.CDNPictureUrl}Themes");
                         modified = true;
                     }
                 }
