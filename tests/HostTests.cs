@@ -170,9 +170,13 @@ public class HostTests
         await SaveAsync(client, ("Enable", "true"), ("showDebugInfo", "true"));
 
         await client.PostAsync("/", null);
+        //a posted admin page is not rewritten, so not logged
+        await SaveAsync(client, ("Enable", "true"), ("showDebugInfo", "true"));
         var log = await client.GetAsync("/Admin/CDNConnectorSettings/GetLogFile");
         Assert.Equal("text/plain", log.Content.Headers.ContentType.MediaType);
-        Assert.Contains("<<CDN Connector URL:http://localhost//|", await log.Content.ReadAsStringAsync());
+        var logText = await log.Content.ReadAsStringAsync();
+        Assert.Contains("<<CDN Connector URL:http://localhost//|", logText);
+        Assert.DoesNotContain("Admin", logText);
 
         await client.GetAsync("/Admin/CDNConnectorSettings/ClearLogFile");
         var noLog = await client.GetAsync("/Admin/CDNConnectorSettings/GetLogFile");
