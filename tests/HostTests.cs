@@ -1,4 +1,9 @@
+using System.IO.Compression;
+using System.Text;
 using MelveVo.Plugin.Misc.CDNConnector;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -54,6 +59,24 @@ public class HostTests
     }
 
     private static async Task<string> PostAsync(HttpClient client, string path) => await (await client.PostAsync(path, null)).Content.ReadAsStringAsync();
+
+    /// <summary>Serves a gzip-compressed page from behind the plugin's middleware at any path the host doesn't serve</summary>
+    private class GzipPage : IStartupFilter
+    {
+        public const string Html = "<img src=\"/images/banner.jpg\" alt=\"banner\" />";
+
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            next(app);
+            app.Run(async context =>
+            {
+                context.Response.ContentType = "text/html; charset=utf-8";
+                context.Response.Headers.ContentEncoding = "gzip";
+                await using var gzip = new GZipStream(context.Response.Body, CompressionLevel.Optimal, true);
+                await gzip.WriteAsync(Encoding.UTF8.GetBytes(Html));
+            });
+        };
+    }
 
     private static async Task<HttpClient> InstalledAsync(WebApplicationFactory<Program> host)
     {
@@ -195,16 +218,22 @@ public class HostTests
     [Fact]
     public async Task PostedPageGetsItsStoreUrlsFromTheCdns()
     {
-        using var host = Host();
+        using var host = Host(services => services.AddSingleton<IStartupFilter, GzipPage>());
         var client = await WithSettingsAsync(host, AllOn());
 
         var page = await PostAsync(client, "/");
 
-        Assert.Contains("<link href=\"https://css.cdn.test/css/site.css\" rel=\"stylesheet\" /><script src=\"https://img.cdn.test/js/app.js\">", page);
+        Assert.Contains("<link href=\"https://css.cdn.test/css/site.css\" rel=\"stylesheet\" /><script src=\"https://js.cdn.test/js/app.js\">", page);
         Assert.Contains("<img src=\"https://img.cdn.test/images/banner.jpg\"", page);
         Assert.Contains("<img src=\"https://img.cdn.test/images/logo.png\"", page);
+        Assert.Contains("<img src=https://img.cdn.test/images/unquoted.jpg alt=unquoted>", page);
         Assert.Contains("<a href=\"/cart\">", page);
         Assert.Contains("<img src=\"https://other.example/x.png\"", page);
+        Assert.Contains("<img src=\"//other.example/y.png\"", page);
+        Assert.Contains("<iframe src=\"/video\">", page);
+
+        var compressed = await (await client.PostAsync("/page.gz", null)).Content.ReadAsStreamAsync();
+        Assert.Equal(GzipPage.Html, await new StreamReader(new GZipStream(compressed, CompressionMode.Decompress)).ReadToEndAsync());
     }
 
     [Fact]

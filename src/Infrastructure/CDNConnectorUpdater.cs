@@ -232,13 +232,19 @@ public class CDNConnectorUpdater
             {
                 if (!srcOldURL.EndsWith(".png", StringComparison.InvariantCultureIgnoreCase)) return "";
             }
+            else if (t == CDNInfo.Src)
+            {
+                //script and iframe sources are no pictures
+                var tag = _curHtml.AsSpan(_curHtml.LastIndexOf('<', _curHtml.IndexOf(cdn, StringComparison.Ordinal)) + 1);
+                if (tag.StartsWith("script", StringComparison.InvariantCultureIgnoreCase) || tag.StartsWith("iframe", StringComparison.InvariantCultureIgnoreCase)) return "";
+            }
         }
 
         var isDone = false;
 
         if (t == CDNInfo.Src)
         {
-            if (oldURL != "/" + t0 && cdn.Contains("/" + t0))
+            if (oldURL != "=" + t0 && cdn.Contains("/" + t0))
             {
                 var cdn0 = CheckCDN(cdn, store, cdnUrl, "", t);
                 if (!string.IsNullOrWhiteSpace(cdn0))
@@ -296,7 +302,7 @@ public class CDNConnectorUpdater
                     return "";
                 }
             }
-            else
+            else if (!srcOldURL.StartsWith("//", StringComparison.InvariantCultureIgnoreCase))
             {
                 if (srcOldURL.StartsWith("/", StringComparison.InvariantCultureIgnoreCase))
                 {

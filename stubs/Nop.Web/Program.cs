@@ -114,7 +114,8 @@ app.MapMethods("/", methods, async (IPictureService pictureService, IWebHelper w
     return Results.Content($"""
         <html><head><link href="/css/site.css" rel="stylesheet" /><script src="/js/app.js"></script><script>new Image().src = "/images/pixel.gif";</script></head>
         <body><a href="/cart">Cart</a> <img src="{pictureUrl}" alt="product" /> <img src="/images/banner.jpg" alt="banner" />
-        <img src="https://other.example/x.png" alt="other" /> <img src="{webHelper.GetStoreLocation()}images/logo.png" alt="logo" /></body></html>
+        <img src="https://other.example/x.png" alt="other" /> <img src="{webHelper.GetStoreLocation()}images/logo.png" alt="logo" />
+        <img src=/images/unquoted.jpg alt=unquoted> <img src="//other.example/y.png" alt="protocol-relative" /> <iframe src="/video"></iframe></body></html>
         """, "text/html; charset=utf-8");
 });
 app.MapMethods("/css/{**file}", methods, () => Results.Content("body { background: #fff url(\"/Themes/DefaultClean/Content/images/bg.png\"); }", "text/css"));

@@ -151,7 +151,7 @@ public class CDNConnectorMiddleware {
     private bool CheckDecompress(IHeaderDictionary headers) {
         if (headers.ContainsKey("Content-Encoding")) {
             var encodingValues = headers["Content-Encoding"];
-            return !encodingValues.ToString().Equals("gzip", StringComparison.OrdinalIgnoreCase);
+            return !encodingValues.ToString().Equals("identity", StringComparison.OrdinalIgnoreCase);
         }
         return false;
     }
