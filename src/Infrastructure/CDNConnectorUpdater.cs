@@ -169,8 +169,9 @@ public class CDNConnectorUpdater
     /// <param name="cdnUrl">CDN URL</param>
     /// <param name="oldURL">Old URL</param>
     /// <param name="t">CDN Info type</param>
+    /// <param name="index">index of the cdn text in the HTML</param>
     /// <returns>the cdn result</returns>
-    private string CheckCDN(string cdn, Store store, string cdnUrl, string oldURL, CDNInfo t)
+    private string CheckCDN(string cdn, Store store, string cdnUrl, string oldURL, CDNInfo t, int index)
     {
         if (t == CDNInfo.Background)
         {
@@ -235,7 +236,7 @@ public class CDNConnectorUpdater
             else if (t == CDNInfo.Src)
             {
                 //script and iframe sources are no pictures
-                var tag = _curHtml.AsSpan(_curHtml.LastIndexOf('<', _curHtml.IndexOf(cdn, StringComparison.Ordinal)) + 1);
+                var tag = _curHtml.AsSpan(_curHtml.LastIndexOf('<', index) + 1);
                 if (tag.StartsWith("script", StringComparison.InvariantCultureIgnoreCase) || tag.StartsWith("iframe", StringComparison.InvariantCultureIgnoreCase)) return "";
             }
         }
@@ -246,7 +247,7 @@ public class CDNConnectorUpdater
         {
             if (oldURL != "=" + t0 && cdn.Contains("/" + t0))
             {
-                var cdn0 = CheckCDN(cdn, store, cdnUrl, "", t);
+                var cdn0 = CheckCDN(cdn, store, cdnUrl, "", t, index);
                 if (!string.IsNullOrWhiteSpace(cdn0))
                 {
                     cdn = cdn0;
@@ -378,7 +379,7 @@ public class CDNConnectorUpdater
             }
 
             //check CDN
-            var newCDNText = CheckCDN(sourceText, store, cdnUrl, oldURL, t);
+            var newCDNText = CheckCDN(sourceText, store, cdnUrl, oldURL, t, startIndex);
             if (!string.IsNullOrWhiteSpace(newCDNText))
             {
                 //Record into index list
