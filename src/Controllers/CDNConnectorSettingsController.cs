@@ -39,9 +39,9 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
         private readonly IStoreContext _storeContext;
         private readonly TestDataPlugin _informationPlugin;
 
-        private bool IsAsynchronous;
+        private bool showDebugInfo;
 
-        private ZENDATRALogger zendatraLogger;
+        private DebugLogger debugLogger;
 
         public CDNConnectorSettingsController(ISettingService settingService,IPermissionService permissionService, ICustomerActivityService customerActivityService,
             ILocalizationService localizationService,INotificationService notificationService,IStoreService storeService,
@@ -60,8 +60,8 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
 
 
 
-            IsAsynchronous = false;
-            zendatraLogger = new ZENDATRALogger(IsAsynchronous);
+            showDebugInfo = false;
+            debugLogger = new DebugLogger(showDebugInfo);
         }
 
 
@@ -197,7 +197,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
             if (!await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageSettings))
                 return AccessDeniedView();
 
-            zendatraLogger.ClearLogFile();
+            debugLogger.ClearLogFile();
             return RedirectToAction(nameof(Configure), "CDNConnectorSettings", new { area = AreaNames.ADMIN });
         }
 
@@ -208,12 +208,12 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
             if (!await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageSettings))
                 return AccessDeniedView();
 
-            var content = await zendatraLogger.ReadAllBytesAsync();
+            var content = await debugLogger.ReadAllBytesAsync();
 
             var provider = Nop.Core.Infrastructure.EngineContext.Current.Resolve<INopFileProvider>();
             if (content != null)
             {
-                return File(content, MimeTypes.TextPlain, provider.GetFileName(zendatraLogger.GetLogFilePath()));
+                return File(content, MimeTypes.TextPlain, provider.GetFileName(debugLogger.GetLogFilePath()));
             }
 
             return RedirectToAction(nameof(Configure), "CDNConnectorSettings", new { area = AreaNames.ADMIN });

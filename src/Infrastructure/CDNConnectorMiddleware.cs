@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Infrastructure;
 public class CDNConnectorMiddleware {
     private readonly RequestDelegate _next;
     private bool _debug;
-    private ZENDATRALogger _logger;
+    private DebugLogger _logger;
 
     public CDNConnectorMiddleware(RequestDelegate next) {
         _next = next;
@@ -56,7 +56,7 @@ public class CDNConnectorMiddleware {
 
         if (settings.showDebugInfo) {
             _debug = settings.showDebugInfo;
-            _logger = new ZENDATRALogger(_debug);
+            _logger = new DebugLogger(_debug);
         }
 
         return (true, settings);

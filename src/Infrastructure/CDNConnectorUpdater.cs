@@ -117,9 +117,9 @@ public class CDNConnectorUpdater
     /// </summary>
     private bool _showDebugInfo;
     /// <summary>
-    /// _ZENDATRALogger
+    /// debug logger
     /// </summary>
-    private ZENDATRALogger _zendatraLogger;
+    private DebugLogger _debugLogger;
     /// <summary>
     /// _indexList
     /// </summary>
@@ -140,7 +140,7 @@ public class CDNConnectorUpdater
 
         if (_cdnSettings.showDebugInfo)
         {
-            _zendatraLogger = new ZENDATRALogger(_showDebugInfo);
+            _debugLogger = new DebugLogger(_showDebugInfo);
         }
 
         _requestPath = context.Request.Path.Value;
@@ -155,9 +155,9 @@ public class CDNConnectorUpdater
     /// <returns></returns>
     private async Task LogAsync(string message)
     {
-        if (_showDebugInfo && _zendatraLogger != null)
+        if (_showDebugInfo && _debugLogger != null)
         {
-            await _zendatraLogger.LogMessageAsync(message);
+            await _debugLogger.LogMessageAsync(message);
         }
     }
 

@@ -20,7 +20,7 @@ public class CDNAzurePictureService : AzurePictureService
 {
     private readonly CDNSettings _cdnSettings;
 
-    private ZENDATRALogger _logger;
+    private DebugLogger _logger;
 
     protected bool showDebugInfo;
 
@@ -29,7 +29,7 @@ public class CDNAzurePictureService : AzurePictureService
     {
         _cdnSettings = cdnSettings;
         showDebugInfo = _cdnSettings.showDebugInfo;
-        _logger = new ZENDATRALogger(showDebugInfo);
+        _logger = new DebugLogger(showDebugInfo);
     }
 
     private async Task LogDebugAsync(string message)

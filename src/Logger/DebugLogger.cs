@@ -5,18 +5,17 @@ using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Misc.CDNConnector.Logger;
 
-public class ZENDATRALogger
+public class DebugLogger
 {
     private readonly INopFileProvider _fileProvider;
     private readonly bool _showDebugInfo;
     private string _systemName;
     private string _logFilePath;
 
-    public ZENDATRALogger(bool showDebugInfo = false)
+    public DebugLogger(bool showDebugInfo = false)
     {
         _showDebugInfo = showDebugInfo;
-        _systemName = PluginLog.SystemName;
-        _systemName = _systemName.Replace(" ", "_");
+        _systemName = PluginLog.SystemName.Replace(" ", "_");
         if (_systemName.Length == 0)
         {
             _systemName = "MelveVo";
