@@ -164,45 +164,44 @@ public class CDNConnectorUpdater
     /// <summary>
     /// Check cdn result
     /// </summary>
-    /// <param name="cdn">CDN url</param>
+    /// <param name="sourceText">source text holding the attribute</param>
     /// <param name="store">Store</param>
     /// <param name="cdnUrl">CDN URL</param>
-    /// <param name="oldURL">Old URL</param>
-    /// <param name="t">CDN Info type</param>
-    /// <param name="index">index of the cdn text in the HTML</param>
+    /// <param name="attribute">attribute name</param>
+    /// <param name="cdnInfo">CDN Info type</param>
+    /// <param name="index">index of the source text in the HTML</param>
     /// <returns>the cdn result</returns>
-    private string CheckCDN(string cdn, Store store, string cdnUrl, string oldURL, CDNInfo t, int index)
+    private string CheckCDN(string sourceText, Store store, string cdnUrl, string attribute, CDNInfo cdnInfo, int index)
     {
-        if (t == CDNInfo.Background)
+        if (cdnInfo == CDNInfo.Background)
         {
             //replace storeurl
             var reqUrl = _httpContext.Request.Scheme + "://" + _httpContext.Request.Host.ToString() + "/";
 
-            cdn = cdn.Replace("url=" + reqUrl, "url=" + _cdnSettings.CDNPictureUrl);
-            cdn = cdn.Replace("src=" + reqUrl, "src=" + _cdnSettings.CDNPictureUrl);
-            cdn = cdn.Replace("href=" + reqUrl, "href=" + _cdnSettings.CDNPictureUrl);
-            cdn = cdn.Replace("from=" + reqUrl, "from=" + _cdnSettings.CDNPictureUrl);
-            cdn = cdn.Replace("'" + reqUrl, "'" + _cdnSettings.CDNPictureUrl);
-            return cdn;
+            sourceText = sourceText.Replace("url=" + reqUrl, "url=" + _cdnSettings.CDNPictureUrl);
+            sourceText = sourceText.Replace("src=" + reqUrl, "src=" + _cdnSettings.CDNPictureUrl);
+            sourceText = sourceText.Replace("href=" + reqUrl, "href=" + _cdnSettings.CDNPictureUrl);
+            sourceText = sourceText.Replace("from=" + reqUrl, "from=" + _cdnSettings.CDNPictureUrl);
+            sourceText = sourceText.Replace("'" + reqUrl, "'" + _cdnSettings.CDNPictureUrl);
+            return sourceText;
         }
 
-        string t0 = "";
-        var srcOldURL = GetCDNURL(cdn, oldURL, out t0);
+        var srcOldURL = GetCDNURL(sourceText, attribute, out var sep);
         if (string.IsNullOrWhiteSpace(srcOldURL))
         {
             return "";
         }
-        oldURL = oldURL + "=" + t0;
+        attribute = attribute + "=" + sep;
 
 
-        if (t == CDNInfo.JS)
+        if (cdnInfo == CDNInfo.JS)
         {
             if (!srcOldURL.EndsWith(".js", StringComparison.InvariantCultureIgnoreCase) && !srcOldURL.Contains("application/x-javascript", StringComparison.InvariantCultureIgnoreCase))
             {
                 return "";
             }
         }
-        else if (t == CDNInfo.CSS)
+        else if (cdnInfo == CDNInfo.CSS)
         {
             var isvalid = false;
             if (srcOldURL.EndsWith(".css", StringComparison.InvariantCultureIgnoreCase))
@@ -229,11 +228,11 @@ public class CDNConnectorUpdater
         }
         else
         {
-            if (t == CDNInfo.BackgroundImage)
+            if (cdnInfo == CDNInfo.BackgroundImage)
             {
                 if (!srcOldURL.EndsWith(".png", StringComparison.InvariantCultureIgnoreCase)) return "";
             }
-            else if (t == CDNInfo.Src)
+            else if (cdnInfo == CDNInfo.Src)
             {
                 //script and iframe sources are no pictures
                 var tag = _curHtml.AsSpan(_curHtml.LastIndexOf('<', index) + 1);
@@ -243,60 +242,59 @@ public class CDNConnectorUpdater
 
         var isDone = false;
 
-        if (t == CDNInfo.Src)
+        if (cdnInfo == CDNInfo.Src)
         {
-            if (oldURL != "=" + t0 && cdn.Contains("/" + t0))
+            if (attribute != "=" + sep && sourceText.Contains("/" + sep))
             {
-                var cdn0 = CheckCDN(cdn, store, cdnUrl, "", t, index);
-                if (!string.IsNullOrWhiteSpace(cdn0))
+                var newCDNText = CheckCDN(sourceText, store, cdnUrl, "", cdnInfo, index);
+                if (!string.IsNullOrWhiteSpace(newCDNText))
                 {
-                    cdn = cdn0;
+                    sourceText = newCDNText;
                     isDone = true;
                 }
             }
         }
 
-        var cdn1 = "https://" + _httpContext.Request.Host.ToString() + "/";
+        var urlPrefix = "https://" + _httpContext.Request.Host.ToString() + "/";
 
-        if (srcOldURL.StartsWith(cdn1, StringComparison.InvariantCultureIgnoreCase))
+        if (srcOldURL.StartsWith(urlPrefix, StringComparison.InvariantCultureIgnoreCase))
         {
-            return cdn.Replace(oldURL + cdn1, oldURL + cdnUrl);
+            return sourceText.Replace(attribute + urlPrefix, attribute + cdnUrl);
         }
 
-        cdn1 = "http://" + _httpContext.Request.Host.ToString() + "/";
+        urlPrefix = "http://" + _httpContext.Request.Host.ToString() + "/";
 
-        if (srcOldURL.StartsWith(cdn1, StringComparison.InvariantCultureIgnoreCase))
+        if (srcOldURL.StartsWith(urlPrefix, StringComparison.InvariantCultureIgnoreCase))
         {
-            return cdn.Replace(oldURL + cdn1, oldURL + cdnUrl);
+            return sourceText.Replace(attribute + urlPrefix, attribute + cdnUrl);
         }
 
         if (!string.IsNullOrWhiteSpace(store.Url) && srcOldURL.StartsWith(store.Url, StringComparison.InvariantCultureIgnoreCase))
         {
-            return cdn.Replace(oldURL + store.Url, oldURL + cdnUrl);
+            return sourceText.Replace(attribute + store.Url, attribute + cdnUrl);
         }
         else
         {
-            var w1 = "www.";
-            if (srcOldURL.StartsWith(w1, StringComparison.InvariantCultureIgnoreCase))
+            if (srcOldURL.StartsWith("www.", StringComparison.InvariantCultureIgnoreCase))
             {
-                cdn1 = "www." + _httpContext.Request.Host.ToString() + "/";
-                if (srcOldURL.StartsWith(cdn1, StringComparison.InvariantCultureIgnoreCase))
+                urlPrefix = "www." + _httpContext.Request.Host.ToString() + "/";
+                if (srcOldURL.StartsWith(urlPrefix, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    return cdn.Replace(oldURL + cdn1, oldURL + cdnUrl);
+                    return sourceText.Replace(attribute + urlPrefix, attribute + cdnUrl);
                 }
 
-                if (cdn1.StartsWith("w", StringComparison.InvariantCultureIgnoreCase))
+                if (urlPrefix.StartsWith("w", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    cdn1 = cdn1.Replace("w", "www.");
-                    if (srcOldURL.StartsWith(cdn1, StringComparison.InvariantCultureIgnoreCase))
+                    urlPrefix = urlPrefix.Replace("w", "www.");
+                    if (srcOldURL.StartsWith(urlPrefix, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        return cdn.Replace(oldURL + cdn1, oldURL + cdnUrl);
+                        return sourceText.Replace(attribute + urlPrefix, attribute + cdnUrl);
                     }
                 }
 
                 if (isDone)
                 {
-                    return cdn;
+                    return sourceText;
                 }
                 else
                 {
@@ -307,20 +305,20 @@ public class CDNConnectorUpdater
             {
                 if (srcOldURL.StartsWith("/", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    return cdn.Replace(oldURL + "/", oldURL + cdnUrl);
+                    return sourceText.Replace(attribute + "/", attribute + cdnUrl);
                 }
 
-                cdn1 = "/";
-                if (srcOldURL.StartsWith(cdn1, StringComparison.InvariantCultureIgnoreCase))
+                urlPrefix = "/";
+                if (srcOldURL.StartsWith(urlPrefix, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    return cdn.Replace(oldURL + cdn1, oldURL + cdnUrl);
+                    return sourceText.Replace(attribute + urlPrefix, attribute + cdnUrl);
                 }
             }
         }
 
         if (isDone)
         {
-            return cdn;
+            return sourceText;
         }
         else
         {
@@ -332,38 +330,32 @@ public class CDNConnectorUpdater
     /// Handle CDN
     /// </summary>
     /// <param name="store">Store</param>
-    /// <param name="t">CDN info type</param>
-    private void HandleCDN(Store store, CDNInfo t)
+    /// <param name="cdnInfo">CDN info type</param>
+    private void HandleCDN(Store store, CDNInfo cdnInfo)
     {
         var cdnUrl = "";
-        var oldURL = "";
         var srcAttribute = "";
-        switch (t)
+        switch (cdnInfo)
         {
             case CDNInfo.Src:
                 cdnUrl = _cdnSettings.CDNPictureUrl;
                 srcAttribute = "src";
-                oldURL = srcAttribute;
                 break;
             case CDNInfo.Background:
                 cdnUrl = _cdnSettings.CDNPictureUrl;
                 srcAttribute = "background";
-                oldURL = srcAttribute;
                 break;
             case CDNInfo.BackgroundImage:
                 cdnUrl = _cdnSettings.CDNPictureUrl;
                 srcAttribute = "background-image";
-                oldURL = srcAttribute;
                 break;
             case CDNInfo.JS:
                 cdnUrl = _cdnSettings.CDNJSUrl;
                 srcAttribute = "src";
-                oldURL = srcAttribute;
                 break;
             case CDNInfo.CSS:
                 cdnUrl = _cdnSettings.CDNCSSUrl;
                 srcAttribute = "href";
-                oldURL = srcAttribute;
                 break;
         }
 
@@ -379,7 +371,7 @@ public class CDNConnectorUpdater
             }
 
             //check CDN
-            var newCDNText = CheckCDN(sourceText, store, cdnUrl, oldURL, t, startIndex);
+            var newCDNText = CheckCDN(sourceText, store, cdnUrl, srcAttribute, cdnInfo, startIndex);
             if (!string.IsNullOrWhiteSpace(newCDNText))
             {
                 //Record into index list
@@ -394,15 +386,14 @@ public class CDNConnectorUpdater
     /// <summary>
     /// Get next CDN source HTML
     /// </summary>
-    /// <param name="cdnType">CDN type</param>
+    /// <param name="attribute">attribute name</param>
     /// <param name="start">start index</param>
     /// <param name="end">end index</param>
     /// <returns></returns>
-    private string GetNextHTMLCDN(string cdnType, ref int start, ref int end)
+    private string GetNextHTMLCDN(string attribute, ref int start, ref int end)
     {
-        var moveNext = cdnType.Length + 3;
-        var start0 = _curHtml.IndexOf(" " + cdnType, start);
-        start = start0;
+        var moveNext = attribute.Length + 3;
+        start = _curHtml.IndexOf(" " + attribute, start);
         var prevStart = start;
         var prevEnd = -1;
         while (prevStart != prevEnd)
@@ -415,7 +406,7 @@ public class CDNConnectorUpdater
             if (end == -1)
             {
                 //end with '
-                end = _curHtml.IndexOf("'", start + cdnType.Length + 2);
+                end = _curHtml.IndexOf("'", start + attribute.Length + 2);
                 movenext2 = 1;
             }
 
@@ -444,10 +435,10 @@ public class CDNConnectorUpdater
     /// Get CDN URL
     /// </summary>
     /// <param name="source">Source</param>
-    /// <param name="cdnType">CDN type</param>
+    /// <param name="attribute">attribute name</param>
     /// <param name="sep">separator</param>
     /// <returns></returns>
-    private string GetCDNURL(string source, string cdnType, out string sep)
+    private string GetCDNURL(string source, string attribute, out string sep)
     {
         sep = "";
         int start = source.IndexOf(">");
@@ -456,7 +447,7 @@ public class CDNConnectorUpdater
         while (op != prev)
         {
             prev = op;
-            int start0 = source.IndexOf(" " + cdnType + "");
+            int start0 = source.IndexOf(" " + attribute);
             if (start0 == -1)
             {
                 return "";
@@ -467,7 +458,7 @@ public class CDNConnectorUpdater
                 return "";
             }
 
-            start0 = start0 + cdnType.Length + 2;
+            start0 = start0 + attribute.Length + 2;
             int end = source.IndexOf(">", start0);
             if (end == -1)
             {
@@ -527,8 +518,8 @@ public class CDNConnectorUpdater
         }
         _curHtml = oldhtml;
 
-        var is_Updated = false;
-        var st = DateTime.Now;
+        var isUpdated = false;
+        var startTime = DateTime.Now;
         StringBuilder sb = new StringBuilder();
         if (_showDebugInfo)
         {
@@ -538,9 +529,9 @@ public class CDNConnectorUpdater
 
         try
         {
-            is_Updated = true;
-            var _storeContext = EngineContext.Current.Resolve<IStoreContext>();
-            var curStore = await _storeContext.GetCurrentStoreAsync();
+            isUpdated = true;
+            var storeContext = EngineContext.Current.Resolve<IStoreContext>();
+            var curStore = await storeContext.GetCurrentStoreAsync();
             if (_cdnSettings.EnableCDNPicture && !string.IsNullOrWhiteSpace(_cdnSettings.CDNPictureUrl))
             {
                 HandleCDN(curStore, CDNInfo.Background);
@@ -577,18 +568,18 @@ public class CDNConnectorUpdater
                 sb.AppendLine(string.Format("Error happened:{0}", ex.Message));
             }
 
-            is_Updated = false;
+            isUpdated = false;
         }
 
         if (_showDebugInfo)
         {
-            TimeSpan ts = DateTime.Now - st;
+            TimeSpan ts = DateTime.Now - startTime;
             sb.AppendLine($"CDN Count:{_indexList.Count()}");
-            sb.AppendLine(string.Format("Time:{0}ms|Is_Updated:{1}", ts.ToString(), is_Updated));
+            sb.AppendLine(string.Format("Time:{0}ms|Is_Updated:{1}", ts.ToString(), isUpdated));
             await LogAsync(sb.ToString());
         }
 
-        if (is_Updated)
+        if (isUpdated)
         {
             return _curHtml;
         }
