@@ -59,11 +59,11 @@ namespace MelveVo.Plugin.Misc.CDNConnector
             var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
 
             //"CDNServicesMenu" SystemName
-            var customerManagementNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "CDNServicesMenu");
+            var cdnServicesNode = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "CDNServicesMenu");
 
-            if (customerManagementNode == null)
+            if (cdnServicesNode == null)
             {
-                customerManagementNode = new SiteMapNode
+                cdnServicesNode = new SiteMapNode
                 {
                     Title = "CDN插件",
                     ControllerName = string.Empty,
@@ -74,7 +74,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector
                     IconClass = "fas fa-cloud"
                 };
 
-                rootNode.ChildNodes.Add(customerManagementNode);
+                rootNode.ChildNodes.Add(cdnServicesNode);
             }
 
             var cdnSettingNode = new SiteMapNode
@@ -89,8 +89,8 @@ namespace MelveVo.Plugin.Misc.CDNConnector
                 IconClass = "fas fa-link"
             };
 
-            customerManagementNode.ChildNodes.Add(cdnSettingNode);
-            customerManagementNode.ChildNodes = customerManagementNode.ChildNodes.OrderBy(p => p.Title).ToList();
+            cdnServicesNode.ChildNodes.Add(cdnSettingNode);
+            cdnServicesNode.ChildNodes = cdnServicesNode.ChildNodes.OrderBy(p => p.Title).ToList();
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector
         public override async Task InstallAsync()
         {
             //locales
-            await MelveVo.Plugin.Misc.CDNConnector.Logger.InstallLocaleResources.InstallAsync();
+            await Logger.InstallLocaleResources.InstallAsync();
 
             await _settingService.SaveSettingAsync(new CDNSettings
             {
@@ -117,7 +117,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector
         public override async Task UninstallAsync()
         {
             //locales
-            await MelveVo.Plugin.Misc.CDNConnector.Logger.InstallLocaleResources.UnInstallAsync("CDNConnector");
+            await Logger.InstallLocaleResources.UnInstallAsync("CDNConnector");
 
             //settings
             await _settingService.DeleteSettingAsync<CDNSettings>();

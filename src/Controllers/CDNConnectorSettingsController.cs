@@ -76,20 +76,19 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
             _notificationService.SuccessNotification(message: message, persistForTheNextRequest: persistForTheNextRequest);
         }
 
-        private string TrimStringWithDash(string input1)
+        private string TrimStringWithSlash(string input)
         {
-            if (!string.IsNullOrWhiteSpace(input1))
+            if (!string.IsNullOrWhiteSpace(input))
             {
-                string trimedAndDash = input1.Trim();
-                input1 = trimedAndDash;
+                input = input.Trim();
 
-                while(!input1.EndsWith(@"/")){
-                    input1 += @"/";
+                while(!input.EndsWith(@"/")){
+                    input += @"/";
                 }
-                return input1;
+                return input;
             }
 
-            return input1;
+            return input;
         }
 
         private string Path2Virtual(string path)
@@ -120,9 +119,9 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
 
             _setting = model.ToSettings<CDNSettings, ConfigureModel>(_setting);
 
-            _setting.CDNPictureUrl = TrimStringWithDash(model.CDNPictureUrl);
-            _setting.CDNCSSUrl = TrimStringWithDash(model.CDNCSSUrl);
-            _setting.CDNJSUrl = TrimStringWithDash(model.CDNJSUrl);
+            _setting.CDNPictureUrl = TrimStringWithSlash(model.CDNPictureUrl);
+            _setting.CDNCSSUrl = TrimStringWithSlash(model.CDNCSSUrl);
+            _setting.CDNJSUrl = TrimStringWithSlash(model.CDNJSUrl);
 
 
             await _settingService.SaveSettingAsync(_setting, setting => setting.showDebugInfo, clearCache: false);
@@ -143,7 +142,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
             //now clear settings cache
             await _settingService.ClearCacheAsync();
             await _informationPlugin.RefreshRegisterAsync();
-            await  Nop.Core.Infrastructure.EngineContext.Current.Resolve<IStaticCacheManager>().ClearAsync();
+            await  EngineContext.Current.Resolve<IStaticCacheManager>().ClearAsync();
             var message = await _localizationService.GetResourceAsync("Admin.Plugins.Saved");
             SuccessNotification(message);
 
@@ -210,7 +209,7 @@ namespace MelveVo.Plugin.Misc.CDNConnector.Controllers
 
             var content = await debugLogger.ReadAllBytesAsync();
 
-            var provider = Nop.Core.Infrastructure.EngineContext.Current.Resolve<INopFileProvider>();
+            var provider = EngineContext.Current.Resolve<INopFileProvider>();
             if (content != null)
             {
                 return File(content, MimeTypes.TextPlain, provider.GetFileName(debugLogger.GetLogFilePath()));
