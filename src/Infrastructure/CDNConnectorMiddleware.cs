@@ -39,7 +39,7 @@ public class CDNConnectorMiddleware {
         if (context.Request.Method != "POST" && context.Request.Method != "post") { return (false, settings); }
 
         // nur bei erfolgreichen Antworten ändern
-        if (context.Response.StatusCode != 200) { return (false, settings); }
+        if (context.Response.StatusCode != StatusCodes.Status200OK) { return (false, settings); }
 
         // Standard-URLs ausschließen, auch global.asmx...
         if (context.Request.Path.StartsWithSegments("/Admin")) { return (false, settings); }
@@ -78,7 +78,7 @@ public class CDNConnectorMiddleware {
         response.Body = responseBodyMemoryStream;
         try {
             await _next(context);
-        } catch (Exception ex) { 
+        } catch {
             response.Body = originalBody;
             responseBodyMemoryStream.Clear();
             throw;
@@ -103,7 +103,7 @@ public class CDNConnectorMiddleware {
 
         // Wenn wir kein Encoding ermitteln konnten, dann nehmen wir angesichts der Konsistenz von nopCommerce UTF-8 an.
         if (encoding == null) {
-            encoding = Encoding.GetEncoding(0);
+            encoding = Encoding.Default;
         }
 
         var headers = response.Headers;
